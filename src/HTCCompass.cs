@@ -24,6 +24,9 @@ namespace CompassHTC {
     [DllImport("coredll.dll", EntryPoint = "DeviceIoControl", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern int DeviceIoControl([In] IntPtr hDevice, [In] int dwIoControlCode, [In] IntPtr lpInputBuffer, [In] int nInBufferSize, [Out] IntPtr lpOutBuffer, [In] int nOutBufferSize, out int lpBytesReturned, [In] IntPtr lpOverlapped);
 
+    [DllImport("coredll.dll", EntryPoint = "CloseHandle", CharSet = CharSet.Unicode, SetLastError = true)]
+    public static extern int CloseHandle(IntPtr hObject);
+
     private IntPtr devHandle;
     private int srvHandle;
     private bool ready;
@@ -92,8 +95,12 @@ namespace CompassHTC {
       int intPtr = 0;
 
       // The driver must get DIO_INIT before DIO_READ returns data; a failure here keeps ready
-      // false.
-      if (DeviceIoControl(devHandle, DIO_INIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out intPtr, IntPtr.Zero) == 0) return false;
+      // false and closes the handle, so the next Start opens the sensor again.
+      if (DeviceIoControl(devHandle, DIO_INIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out intPtr, IntPtr.Zero) == 0) {
+        CloseHandle(devHandle);
+        devHandle = IntPtr.Zero;
+        return false;
+      }
 
       return true;
     }
@@ -105,6 +112,7 @@ namespace CompassHTC {
 
         // If DIO_QUIT fails the handle is kept, so a later Stop can try again.
         if (DeviceIoControl(devHandle, DIO_QUIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out intPtr, IntPtr.Zero) == 0) return false;
+        CloseHandle(devHandle);
         devHandle = IntPtr.Zero;
       }
 

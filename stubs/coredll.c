@@ -51,6 +51,10 @@ intptr_t CreateFile(const uint16_t *name, int access, int share, void *security,
   return SENSOR_HANDLE;
 }
 
+int CloseHandle(intptr_t handle) {
+  return handle == SENSOR_HANDLE;
+}
+
 int DeviceIoControl(intptr_t device, int code, void *in, int inSize, void *out, int outSize, int *returned, void *overlapped) {
   *returned = 0;
   if (device != SENSOR_HANDLE) return 0;
