@@ -92,11 +92,11 @@ namespace CompassHTC {
 
       // HTC Device Extensions
 
-      int intPtr = 0;
+      int bytesReturned = 0;
 
       // The driver must get DIO_INIT before DIO_READ returns data; a failure here keeps ready
       // false and closes the handle, so the next Start opens the sensor again.
-      if (DeviceIoControl(devHandle, DIO_INIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out intPtr, IntPtr.Zero) == 0) {
+      if (DeviceIoControl(devHandle, DIO_INIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero) == 0) {
         CloseHandle(devHandle);
         devHandle = IntPtr.Zero;
         return false;
@@ -108,10 +108,10 @@ namespace CompassHTC {
     public bool shutdownCompass() {
       if (devHandle != IntPtr.Zero) {
         // HTC Device Extensions
-        int intPtr = 0;
+        int bytesReturned = 0;
 
         // If DIO_QUIT fails the handle is kept, so a later Stop can try again.
-        if (DeviceIoControl(devHandle, DIO_QUIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out intPtr, IntPtr.Zero) == 0) return false;
+        if (DeviceIoControl(devHandle, DIO_QUIT, IntPtr.Zero, 0, IntPtr.Zero, 0, out bytesReturned, IntPtr.Zero) == 0) return false;
         CloseHandle(devHandle);
         devHandle = IntPtr.Zero;
       }
@@ -139,8 +139,8 @@ namespace CompassHTC {
       pOutBuf = HTCCompass.LocalAlloc(0x0040, outBuffer.Length);
       Marshal.Copy(outBuffer, 0, pOutBuf, outBuffer.Length);
 
-      int intPtr = 0;
-      int result = DeviceIoControl(devHandle, DIO_READ, IntPtr.Zero, 0, pOutBuf, outBuffer.Length, out intPtr, IntPtr.Zero);
+      int bytesReturned = 0;
+      int result = DeviceIoControl(devHandle, DIO_READ, IntPtr.Zero, 0, pOutBuf, outBuffer.Length, out bytesReturned, IntPtr.Zero);
 
       // Copied back and freed before the result is checked, so the block is released on failure
       // too.
