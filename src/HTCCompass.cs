@@ -42,7 +42,7 @@ namespace CompassHTC {
 
         // The heading is the fourth of the five shorts the driver fills; -1 from the lines above
         // signals an unreadable sensor.
-        return (double) buffer[3];
+        return buffer[3];
       }
     }
 
@@ -131,12 +131,11 @@ namespace CompassHTC {
     public bool updateData() {
       // Ten bytes hold exactly the five shorts of buffer.
       byte[] outBuffer = new byte[10];
-      IntPtr pOutBuf = new IntPtr();
 
-      if ((devHandle == IntPtr.Zero) || (devHandle == (IntPtr) 0)) return false;
+      if (devHandle == IntPtr.Zero) return false;
       
       // Flag 0x40 zero-fills the block, so the copy from outBuffer only repeats that.
-      pOutBuf = HTCCompass.LocalAlloc(0x0040, outBuffer.Length);
+      IntPtr pOutBuf = LocalAlloc(0x0040, outBuffer.Length);
       Marshal.Copy(outBuffer, 0, pOutBuf, outBuffer.Length);
 
       int bytesReturned = 0;
